@@ -12,8 +12,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Web.WebView2.WinForms;
-using LordeLio.Infrastructure.Locales.Default;
-using LordeLio.Infrastructure.Locales.Infrastructure;
 
 namespace LordeLio;
 

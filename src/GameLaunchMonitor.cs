@@ -55,7 +55,7 @@ public static class GameLaunchMonitor
     /// matches.
     /// </summary>
     public static bool BelongsToLaunch(GameProcessCandidate candidate, string gameDirectory, DateTimeOffset notBefore,
-        IReadOnlySet<int> existing, IReadOnlySet<int> descendants)
+        ISet<int> existing, ISet<int> descendants)
     {
         // The one-second allowance covers start times that are rounded or slightly ahead of the
         // launch timestamp.

@@ -13,8 +13,6 @@ using System.Text.Json.Serialization;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using LordeLio;
-using LordeLio.Infrastructure.Locales.Default;
-using LordeLio.Infrastructure.Locales.Infrastructure;
 
 namespace LordeLio;
 

@@ -364,7 +364,7 @@ namespace LordeLio {
             // The glyph "×" alone selects the danger style and the CloseWindow name. The caller
             // must pass exactly that character.
             Button button = new SmoothButton {
-                Variant = symbol == "×" ? ButtonVariant.Danger : ButtonVariant.Secondary,
+                Variant = symbol == "×" ? ButtonVariant.Close : ButtonVariant.Secondary,
                 Name = symbol == "×" ? "CloseWindow" : "MinimizeWindow", AccessibleName = tooltip,
                 Text = symbol, Location = location, Size = new Size(36, 32),
                 ForeColor = _paper, Font = new Font("Segoe UI", 15F),

@@ -36,3 +36,25 @@ public sealed record UpdateResult
         DeletedFiles = this.DeletedFiles;
     }
 }
+
+internal static class Program
+{
+    /// <summary>
+    /// The VPN modes are the launcher's own child processes: the elevated installer, the watchdog
+    /// and the native self-test. Without a mode the launcher window opens.
+    /// </summary>
+    [STAThread]
+    private static int Main(string[] args)
+    {
+        if (args is ["--vpn-install", var request]) return VpnSetup.RunAsync(request).GetAwaiter().GetResult();
+        if (args is ["--vpn-watch", var local])
+        {
+            TorvaroVpn.Watch(local);
+            return 0;
+        }
+        if (args is ["--vpn-smoke", var evidence]) return VpnNativeSmoke.RunAsync(evidence).GetAwaiter().GetResult();
+        ApplicationConfiguration.Initialize();
+        Application.Run(new LauncherForm());
+        return 0;
+    }
+}

@@ -57,7 +57,7 @@ public static class ReShadeManager
         // Only DXVK (Vulkan) modes and plain D3D9 are handled; any other mode is rejected before
         // any file is touched.
         var vulkan = RendererManager.IsVulkan(mode);
-        if (!vulkan && mode != RendererMode.D3D9)
+        if (!vulkan && mode != RendererMode.Direct3D9)
         {
             throw new ArgumentOutOfRangeException(nameof(mode));
         }
@@ -340,7 +340,7 @@ public static class ReShadeManager
         {
             throw new InvalidDataException("Установщик ReShade слишком велик.");
         }
-        await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
         using var buffer = new MemoryStream();
         var block = new byte[65536];
         int read;

@@ -36,7 +36,7 @@ public sealed class ServerRatesClient : IDisposable
         LauncherSettings.RequireTrustedTransport(uri);
         using HttpResponseMessage response = await _http.GetAsync(uri, cancellationToken);
         response.EnsureSuccessStatusCode();
-        await using Stream stream = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using Stream stream = await response.Content.ReadAsStreamAsync(cancellationToken);
         using JsonDocument document = await JsonDocument.ParseAsync(stream, cancellationToken: cancellationToken);
         return Parse(document.RootElement);
     }

@@ -20,7 +20,7 @@ namespace LordeLio;
 public sealed class TorvaroVpn : IDisposable
 {
     private readonly string _local;
-    private readonly string _sid = VpnPlatform.OwnerSid;
+    private string _sid => VpnPlatform.OwnerSid;
     private readonly string _lease;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private int _gamePid;

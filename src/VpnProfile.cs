@@ -24,6 +24,24 @@ public static class VpnProfile
         return memory.ToArray();
     }
 
+    /// <summary>
+    /// Builds the tunnel's .conf text; the variant (0–2) picks the endpoint port, so the three
+    /// tunnels try different ports.
+    /// </summary>
+    public static string Configuration(VpnIdentity identity, string[] routes, int variant)
+    {
+        int[] ports = [2408, 500, 4500];
+        if (variant is < 0 or > 2) throw new ArgumentOutOfRangeException(nameof(variant));
+        var address = identity.Address4 + "/32" + (string.IsNullOrEmpty(identity.Address6) ? "" : ", " + identity.Address6 + "/128");
+        return "[Interface]\r\n" +
+            "PrivateKey = " + identity.PrivateKey + "\r\n" +
+            "Address = " + address + "\r\n" +
+            "\r\n[Peer]\r\n" +
+            "PublicKey = " + identity.PeerKey + "\r\n" +
+            "AllowedIPs = " + string.Join(", ", routes) + "\r\n" +
+            "Endpoint = engage.cloudflareclient.com:" + ports[variant] + "\r\n";
+    }
+
     public static string[] Routes(IEnumerable<string> addresses)
     {
         return addresses.Select(value =>

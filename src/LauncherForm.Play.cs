@@ -1,0 +1,6 @@
+namespace LordeLio;
+
+internal sealed partial class LauncherForm
+{
+    private Task PlayAsync() => throw new NotImplementedException();
+}
