@@ -4,7 +4,7 @@
 set -uo pipefail
 root=$(cd "$(dirname "$0")" && pwd)
 cd "$root"
-bash stubs/build.sh || exit 1
+bash stubs/build.sh >/dev/null || exit 1
 dotnet build tests/LordeLio.Tests -nologo -v quiet -clp:ErrorsOnly || exit 1
 runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48" -name xunit.console.exe | head -n 1)
 # Each run gets its own home, so stores, DPAPI keys and reports start empty.
