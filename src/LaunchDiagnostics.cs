@@ -127,20 +127,21 @@ public sealed class LaunchDiagnostics
         }
         string Clean(string text) => LauncherDisplayText.HideServerIp(Redact(text), settings);
 
+        // The system facts hold no address or name but version numbers that look like addresses, so
+        // only the game folder among them is redacted.
+        var version = typeof(LaunchDiagnostics).Assembly.GetName().Version;
+        var system = new StringBuilder()
+            .AppendLine("Собрано: " + DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss zzz", CultureInfo.InvariantCulture))
+            .AppendLine("Система: " + Environment.OSVersion.VersionString + (Environment.Is64BitOperatingSystem ? ", 64-бит" : ", 32-бит"))
+            .AppendLine("Среда: " + System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription + (Environment.Is64BitProcess ? ", 64-бит" : ", 32-бит"))
+            .AppendLine("Лаунчер: " + (version?.ToString(3) ?? "?"))
+            .AppendLine("Папка игры: " + Redact(_gameDirectory))
+            .AppendLine("Рендерер: " + RendererManager.ModeLabel(_renderer))
+            .AppendLine("ReShade: " + (_reShade ? "включён" : "выключен"))
+            .AppendLine("AMo.exe: " + (File.Exists(Path.Combine(_gameDirectory, "AMo.exe")) ? "есть" : "нет"));
+
         await Task.Run(() =>
         {
-            var version = typeof(LaunchDiagnostics).Assembly.GetName().Version;
-            facts.Insert(0, new StringBuilder()
-                .AppendLine("Собрано: " + DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss zzz", CultureInfo.InvariantCulture))
-                .AppendLine("Система: " + Environment.OSVersion + (Environment.Is64BitOperatingSystem ? ", 64-бит" : ", 32-бит"))
-                .AppendLine("Среда: " + System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription + (Environment.Is64BitProcess ? ", 64-бит" : ", 32-бит"))
-                .AppendLine("Лаунчер: " + (version?.ToString(3) ?? "?"))
-                .AppendLine("Папка игры: " + _gameDirectory)
-                .AppendLine("Рендерер: " + RendererManager.ModeLabel(_renderer))
-                .AppendLine("ReShade: " + (_reShade ? "включён" : "выключен"))
-                .AppendLine("AMo.exe: " + (File.Exists(Path.Combine(_gameDirectory, "AMo.exe")) ? "есть" : "нет"))
-                .ToString());
-
             Step(facts, "Журнал лаунчера", () =>
             {
                 if (File.Exists(LauncherActivity.LogPath))
@@ -201,7 +202,7 @@ public sealed class LaunchDiagnostics
 
         lock (_gate)
         {
-            WriteSummary(null, Clean(facts.ToString()));
+            WriteSummary(null, system + Clean(facts.ToString()));
         }
     }
 

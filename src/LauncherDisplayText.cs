@@ -9,7 +9,7 @@ public static class LauncherDisplayText
 {
     public const string Neutral = "сервер";
 
-    private static readonly Regex Ipv4 = new(@"(?<![\d.])(?:\d{1,3}\.){3}\d{1,3}(?![\d.])");
+    private static readonly Regex Ipv4 = new(@"(?<![\d.])(?:\d{1,3}\.){3}\d{1,3}(?!\.?\d)");
 
     public static string HideServerIp(string text, LauncherSettings? settings = null)
     {
