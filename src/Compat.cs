@@ -1,4 +1,5 @@
 using System.Net;
+using System.Runtime.InteropServices;
 
 namespace LordeLio;
 
@@ -45,6 +46,18 @@ internal static class Compat
         public static bool SetHighDpiMode(HighDpiMode mode) => false;
     }
 
+    // File.SetUnixFileMode: net48 knows no Unix modes; under Mono libc's chmod sets them.
+    extension(File)
+    {
+        public static void SetUnixFileMode(string path, UnixFileMode mode)
+        {
+            if (chmod(path, (int)mode) != 0) throw new IOException("Не удалось изменить права файла: " + path);
+        }
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int chmod(string path, int mode);
+
     // TextBox.PlaceholderText: net48 has no cue banner, so the hint is not shown.
     extension(TextBox textBox)
     {
@@ -63,4 +76,19 @@ internal enum HighDpiMode
     PerMonitor,
     PerMonitorV2,
     DpiUnawareGdiScaled
+}
+
+/// <summary>
+/// Unix permission bits, as newer .NET names them.
+/// </summary>
+[Flags]
+internal enum UnixFileMode
+{
+    OtherExecute = 1,
+    OtherRead = 4,
+    GroupExecute = 8,
+    GroupRead = 32,
+    UserExecute = 64,
+    UserWrite = 128,
+    UserRead = 256
 }
