@@ -93,7 +93,7 @@ internal sealed partial class LauncherForm : Form
                 progress,
                 updateCancellation.Token,
                 token => { ownsBusy = BeginBackgroundBusy(); return Task.CompletedTask; }))
-            { Close(); return; }
+            { _vpn.PreserveForUpdate(); Close(); return; }
             if (ownsBusy) _message.Text = "";
         }
         catch (OperationCanceledException) when (updateCancellation.IsCancellationRequested) { }
