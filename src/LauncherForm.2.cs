@@ -334,6 +334,7 @@ internal sealed partial class LauncherForm : Form
             });
             var result = await _updater.UpdateAsync(_settings, _gameDirectory, progress, _closing.Token, forceFullCheck);
             _protectedManifest = result.ProtectedManifest; _ready = true; LauncherActivity.Record("client-update-success"); _needsInstall = false;
+            _clientVersion = result.Version;
             _updateStatus.Text = result.DownloadedFiles == 0 ? "КЛИЕНТ ГОТОВ К ЗАПУСКУ" : $"ОБНОВЛЕНО ФАЙЛОВ: {result.DownloadedFiles}";
             _version.Text = result.Version == "local" ? "ВЕРСИЯ КЛИЕНТА: ЛОКАЛЬНАЯ" : $"ВЕРСИЯ КЛИЕНТА: {result.Version}";
             _patchHint.Text = "Все файлы проверены";
