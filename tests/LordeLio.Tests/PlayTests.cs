@@ -85,6 +85,26 @@ public class PlayTests : IDisposable
     }
 
     [Fact]
+    public async Task ProtectedLaunchIsFollowedToTheGameItsBootstrapperStarts()
+    {
+        foreach (var name in new[] { "AMo.exe", "start_protected_game.exe" })
+            File.Copy(Path.Combine(RepoRoot(), "stubs", "client", name), Path.Combine(_game, name));
+        var report = new LaunchDiagnostics(_game, RendererMode.Direct3D9, false);
+        var existing = GameLaunchMonitor.ExistingGames();
+        using var bootstrapper = Process.Start(new ProcessStartInfo(Path.Combine(_game, "start_protected_game.exe"), "alpha 1 7") { UseShellExecute = false })!;
+        var observed = 0;
+        var watch = GameLaunchMonitor.WatchAsync(bootstrapper, _game, true, existing, report, CancellationToken.None, pid => observed = pid);
+        for (var wait = Stopwatch.StartNew(); Volatile.Read(ref observed) == 0 && wait.Elapsed < TimeSpan.FromSeconds(10);)
+            await Task.Delay(100);
+        using (var game = Process.GetProcessById(observed)) game.Kill();
+        await watch;
+
+        Assert.Equal(observed, report.GameProcessId);
+        Assert.True(report.NeedsAttention);
+        Assert.StartsWith("Игра закрылась во время запуска.", File.ReadAllText(Path.Combine(report.Directory, "summary.txt")));
+    }
+
+    [Fact]
     public async Task RendererSwitchPlacesAndRemovesTheManagedDxvk()
     {
         var shipped = Path.Combine(AppContext.BaseDirectory, "dxvk", "d3d9.dll");
