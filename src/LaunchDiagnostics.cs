@@ -212,7 +212,6 @@ public sealed class LaunchDiagnostics
         root ??= Root;
         if (!System.IO.Directory.Exists(root)) return Array.Empty<string>();
         return System.IO.Directory.EnumerateDirectories(root)
-            .Select(path => Path.Combine(root, Path.GetFileName(path)))
             .OrderByDescending(path => Path.GetFileName(path), StringComparer.Ordinal)
             .ToArray();
     }
