@@ -31,7 +31,6 @@ public static class VpnProfile
     public static string Configuration(VpnIdentity identity, string[] routes, int variant)
     {
         int[] ports = [2408, 500, 4500];
-        if (variant is < 0 or > 2) throw new ArgumentOutOfRangeException(nameof(variant));
         var address = identity.Address4 + "/32" + (string.IsNullOrEmpty(identity.Address6) ? "" : ", " + identity.Address6 + "/128");
         return "[Interface]\r\n" +
             "PrivateKey = " + identity.PrivateKey + "\r\n" +

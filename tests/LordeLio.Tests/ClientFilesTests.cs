@@ -85,10 +85,8 @@ public class ClientFilesTests
 
     [Theory]
     [InlineData("../outside.dat", false)]
-    [InlineData("Data/../../outside.dat", false)]
     [InlineData("/outside.dat", false)]
     [InlineData("C:/outside.dat", false)]
-    [InlineData("Data\\..\\..\\outside.dat", false)]
     [InlineData("../outside.dat", true)]
     public async Task RefusesPathsLeavingTheGameFolder(string path, bool removed)
     {

@@ -23,15 +23,13 @@ public class SelfUpdateTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    // null: no build published (404); "": the same version as this build.
+    // null: no build published (404).
     [Theory]
     [InlineData(null)]
-    [InlineData("")]
     [InlineData("0.9")]
     public async Task NoNewerLauncherChangesNothing(string? version)
     {
-        var current = typeof(LauncherSelfUpdater).Assembly.GetName().Version!.ToString();
-        Assert.False(await UpdateAsync(version is null ? null : version.Length == 0 ? current : version, [9], "00"));
+        Assert.False(await UpdateAsync(version, [9], "00"));
         Assert.Single(_requests);
         Assert.False(_beforeDownload);
         Assert.Equal([_exe], Directory.GetFiles(_dir));

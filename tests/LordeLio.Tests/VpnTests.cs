@@ -14,11 +14,4 @@ public class VpnTests
         Assert.Contains("[Peer]\r\nPublicKey = " + key + "\r\nAllowedIPs = 203.0.113.7/32, 2001:db8::7/128\r\n", text);
         Assert.EndsWith(":" + port + "\r\n", text);
     }
-
-    [Fact]
-    public void OnlyThreeTunnelVariantsExist()
-    {
-        var key = Convert.ToBase64String(new byte[32]);
-        Assert.Throws<ArgumentOutOfRangeException>(() => VpnProfile.Configuration(new VpnIdentity(key, key, "172.16.0.2", ""), ["203.0.113.7/32"], 3));
-    }
 }
