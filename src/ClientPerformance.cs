@@ -1,5 +1,4 @@
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
@@ -27,18 +26,8 @@ public sealed class ClientPerformanceStore
         _path = path;
     }
 
-    public static ClientPerformanceStore ForGame(string gameDirectory)
-    {
-        // The full path is upper-cased so that different casings of one directory share a store.
-        // The SHA-256 gives a 64-hex-character file name.
-        var normalized = Path.GetFullPath(gameDirectory).ToUpperInvariant();
-        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(normalized)));
-        var root = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "LordeLio",
-            "performance-" + hash + ".json");
-        return new ClientPerformanceStore(root);
-    }
+    public static ClientPerformanceStore ForGame(string gameDirectory) =>
+        new(GameDirectoryStore.PerGameFile(gameDirectory, "performance", ".json"));
 
     /// <summary>
     /// A missing, unreadable or malformed file, or an unlisted FpsLimit, yields defaults instead of

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text;
 
 namespace LordeLio;
@@ -11,6 +12,20 @@ public sealed class GameDirectoryStore
     public static GameDirectoryStore ForCurrentUser() => new(Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "LordeLio", "game-directory.txt"));
+
+    /// <summary>
+    /// The file under %LocalAppData%\LordeLio that keeps one kind of choice for a game folder. The
+    /// full path is upper-cased, so paths that differ only in letter case share a file, and its
+    /// SHA-256 gives a 64-hex-character name.
+    /// </summary>
+    public static string PerGameFile(string gameDirectory, string kind, string extension)
+    {
+        var normalized = Path.GetFullPath(gameDirectory).ToUpperInvariant();
+        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(normalized)));
+        return Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "LordeLio", kind + "-" + hash + extension);
+    }
 
     public string Load()
     {

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
@@ -15,14 +14,8 @@ public sealed class GameDisplayStore
     private readonly string _path;
     public GameDisplayStore(string path) => _path = path;
 
-    public static GameDisplayStore ForGame(string gameDirectory)
-    {
-        var normalized = Path.GetFullPath(gameDirectory).ToUpperInvariant();
-        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(normalized)));
-        return new GameDisplayStore(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "LordeLio", "display-" + hash + ".json"));
-    }
+    public static GameDisplayStore ForGame(string gameDirectory) =>
+        new(GameDirectoryStore.PerGameFile(gameDirectory, "display", ".json"));
 
     public GameDisplaySettings Load()
     {

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text;
 
 namespace LordeLio;
@@ -9,17 +8,8 @@ public sealed class ReShadePreferenceStore
     private readonly string _path;
     public ReShadePreferenceStore(string path) => _path = path;
 
-    public static ReShadePreferenceStore ForGame(string gameDirectory)
-    {
-        // The path is upper-cased before hashing, so paths that differ only in letter case map to
-        // one preference file.
-        var normalized = Path.GetFullPath(gameDirectory).ToUpperInvariant();
-        var hash = Convert.ToHexString(
-            SHA256.HashData(Encoding.UTF8.GetBytes(normalized)));
-        return new ReShadePreferenceStore(Path.Combine(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "LordeLio"), "reshade-" + hash + ".txt"));
-    }
+    public static ReShadePreferenceStore ForGame(string gameDirectory) =>
+        new(GameDirectoryStore.PerGameFile(gameDirectory, "reshade", ".txt"));
 
     public bool Load()
     {

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text;
 
 namespace LordeLio;
@@ -9,14 +8,8 @@ public sealed class RendererModeStore
     private readonly string _path;
     public RendererModeStore(string path) => _path = path;
 
-    public static RendererModeStore ForGame(string gameDirectory)
-    {
-        var normalized = Path.GetFullPath(gameDirectory).ToUpperInvariant();
-        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(normalized)));
-        return new RendererModeStore(Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "LordeLio", "renderer-" + hash + ".txt"));
-    }
+    public static RendererModeStore ForGame(string gameDirectory) =>
+        new(GameDirectoryStore.PerGameFile(gameDirectory, "renderer", ".txt"));
 
     /// <summary>
     /// A missing, unreadable or unknown value reads as Direct3D 9.
