@@ -62,6 +62,7 @@ public static class GameLaunchMonitor
         return !existing.Contains(candidate.Id)
             && candidate.StartedUtc >= notBefore.AddSeconds(-1)
             && descendants.Contains(candidate.ParentId)
+            && candidate.Executable.Length > 0
             && string.Equals(
                 Path.GetFullPath(candidate.Executable),
                 Path.Combine(Path.GetFullPath(gameDirectory), "AMo.exe"),

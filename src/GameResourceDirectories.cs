@@ -12,8 +12,8 @@ internal static class GameResourceDirectories
     internal static void PrepareForLaunch(string gameDirectory)
     {
         string[] required = ["ResUnpak", "Map", "Tree", "Shaders"];
-        // This creates the single nested chain ResUnpak\Map\Tree\Shaders under the game directory.
-        Directory.CreateDirectory(Path.Combine([gameDirectory, .. required]));
+        foreach (var name in required)
+            Directory.CreateDirectory(Path.Combine(gameDirectory, name));
     }
 
     /// <summary>

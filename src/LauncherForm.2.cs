@@ -163,7 +163,7 @@ internal sealed partial class LauncherForm : Form
             _serverStatus.ForeColor = Color.FromArgb(128, 205, 166);
             _message.Text = ""; ShowStage(true); loggedIn = true; LauncherActivity.Record("login-success");
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (_closing.IsCancellationRequested) { }
         catch (ServerMaintenanceException) { ShowMaintenanceNotice(); }
         catch (AccessBlockedException ex)
         {
@@ -366,7 +366,7 @@ internal sealed partial class LauncherForm : Form
                 }
             }
         }
-        catch (OperationCanceledException) { }
+        catch (OperationCanceledException) when (_closing.IsCancellationRequested) { }
         catch (Exception exception)
         {
             LauncherActivity.Record("client-update-error", exception);

@@ -98,7 +98,7 @@ sealed partial class LauncherForm
         Place(_textureQuality, _modernSettings, 32, 391, 380, 32);
         Place(_reshade, _modernSettings, 32, 440, 380, 28);
         _modernSettings.AutoScroll = true;
-        Place(_diagnostics, _modernSettings, 32, 407, 180, 28);
+        Place(_diagnostics, _modernSettings, 32, 478, 180, 28);
         AddText(_modernSettings, "ЯЗЫК ИГРЫ", 8F, FontStyle.Bold, _muted, 452, 366, 380, GroveCornerRadius);
         _gameLanguage.Name = "GameLanguage";
         _gameLanguage.AccessibleName = "Язык игры";
@@ -223,7 +223,7 @@ sealed partial class LauncherForm
 
     /// <summary>
     /// Visibility here depends on both sign-in state and whether settings are open. While signed
-    /// out, the graphics controls stay hidden unless the settings panel itself is open.
+    /// out, the graphics controls stay hidden, since graphics changes need sign-in.
     /// </summary>
     void ShowModernSettings(bool open)
     {
@@ -242,7 +242,7 @@ sealed partial class LauncherForm
             ? "Изменения применятся при следующем запуске игры."
             : "Выберите папку клиента. Для изменения графики войдите в аккаунт.";
         foreach (var control in new Control[] { _rendererLabel, _renderer, _frameLimitLabel, _frameLimit, _textureQualityLabel, _textureQuality, _reshade, _gameResolutionLabel, _gameResolution, _gameWindowModeLabel, _gameWindowMode })
-            control.Visible = open || _authenticated;
+            control.Visible = _authenticated;
         _modernSettings.Visible = open;
         _gameLanguage.Enabled = !_busy;
         if (open) _modernSettings.BringToFront();

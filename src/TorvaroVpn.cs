@@ -183,7 +183,7 @@ public sealed class TorvaroVpn : IDisposable
         if (_handoff) return; if (!File.Exists(_lease)) return;
         // When the game outlives the launcher, the lease is moved to the game alone so the tunnel
         // stays up until the game exits.
-        if (_gamePid > 0 && Alive(_gamePid, _gameTicks)) { if (File.Exists(_lease)) { VpnLease current = JsonSerializer.Deserialize<VpnLease>(File.ReadAllText(_lease))!; File.WriteAllText(_lease, JsonSerializer.Serialize(current with { LauncherPid = 0, GamePid = _gamePid, GameStart = _gameTicks })); } return; }
+        if (_gamePid > 0 && Alive(_gamePid, _gameTicks)) { if (File.Exists(_lease)) { VpnLease current = JsonSerializer.Deserialize<VpnLease>(File.ReadAllText(_lease))!; string temp = _lease + ".tmp"; File.WriteAllText(temp, JsonSerializer.Serialize(current with { LauncherPid = 0, GamePid = _gamePid, GameStart = _gameTicks })); File.Move(temp, _lease, true); } return; }
         Disconnect();
     }
     private void StartWatchdog()

@@ -148,7 +148,7 @@ public static class VpnProfile
             throw;
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or JsonException or
-            InvalidDataException or KeyNotFoundException or FormatException)
+            InvalidDataException or KeyNotFoundException or FormatException or InvalidOperationException)
         {
             // The official profile servers can be temporarily unreachable.
             // Use a separately maintained WARP Auth mirror as an automatic fallback.
@@ -181,7 +181,8 @@ public static class VpnProfile
                 throw;
             }
             catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException or
-                JsonException or InvalidDataException or KeyNotFoundException or FormatException)
+                JsonException or InvalidDataException or KeyNotFoundException or FormatException or
+                InvalidOperationException)
             {
             }
         }

@@ -85,6 +85,9 @@ public static class VpnSetup
                     if (Enumerable.Range(0, 3).Any(i => VpnPlatform.IsRunning(
                             VpnPlatform.Name(request.OwnerSid, i))))
                         throw new IOException("Закройте игру перед изменением маршрутов VPN.");
+                    // Removed before any tunnel is rewritten, so a run that fails part-way cannot
+                    // leave an earlier ready.json that matches the old routes.
+                    File.Delete(ready);
                 }
                 var bin = Path.Combine(root, "3.1.0");
                 VpnPlatform.SecureDirectory(bin, request.OwnerSid, false);

@@ -72,7 +72,8 @@ public class PlayTests : IDisposable
         {
             foreach (var file in new[] { "ServerList.ten", "TorvaroPerformance.ini", "TorvaroDisplay.ini" })
                 Assert.True(File.Exists(Path.Combine(_game, file)), file);
-            Assert.True(Directory.Exists(Path.Combine(_game, "ResUnpak", "Map", "Tree", "Shaders")));
+            foreach (var folder in new[] { "ResUnpak", "Map", "Tree", "Shaders" })
+                Assert.True(Directory.Exists(Path.Combine(_game, folder)), folder);
             var log = Path.Combine(_game, "AMo-session.log");
             var text = "";
             for (var wait = Stopwatch.StartNew(); !text.Contains("ServerList.ten") && wait.Elapsed < TimeSpan.FromSeconds(10); Thread.Sleep(100))
@@ -163,6 +164,14 @@ public class PlayTests : IDisposable
 
         key.Dispose();
         Assert.Throws<ObjectDisposedException>(() => ProtectedAssetKey.PrepareForLaunch(_game, key));
+    }
+
+    [Fact]
+    public void AGameWhosePathCannotBeReadIsNotTakenForTheLaunch()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var candidate = new GameProcessCandidate(20, 10, now, "");
+        Assert.False(GameLaunchMonitor.BelongsToLaunch(candidate, _game, now, new HashSet<int>(), new HashSet<int> { 10 }));
     }
 
     [Theory]
