@@ -18,7 +18,7 @@ internal sealed partial class LauncherForm : Form
     {
         var label = NewLabel(caption, 8f, FontStyle.Bold, _muted);
         label.Location = new Point(x, y); label.Size = new Size(width, 20); parent.Controls.Add(label); _loginView.Add(label);
-        var border = new InputShell { Location = new Point(x, y + GroveCornerRadius), Size = new Size(width, 44), BackColor = _field };
+        var border = new InputShell { Location = new Point(x, y + 22), Size = new Size(width, 44), BackColor = _field };
         field.Location = new Point(14, 11); field.Size = new Size(width - 26, 24); field.BorderStyle = BorderStyle.None;
         field.BackColor = _field; field.ForeColor = _paper; field.Font = new Font("Segoe UI", 11f);
         field.UseSystemPasswordChar = password; border.Controls.Add(field); border.Click += (_, _) => field.Focus();
@@ -31,7 +31,7 @@ internal sealed partial class LauncherForm : Form
         _authenticated = authenticated;
         _message.Parent = authenticated ? _mainBand : _loginCard;
         _message.Location = authenticated ? new Point(366, 198) : new Point(42, 357);
-        _message.Size = authenticated ? new Size(346, 34) : new Size(336, GroveCornerRadius);
+        _message.Size = authenticated ? new Size(346, 34) : new Size(336, 22);
         foreach (var control in _loginView) control.Visible = !authenticated;
         foreach (var control in _mainView) control.Visible = authenticated;
         _account.Text = authenticated ? $"Аккаунт: {_accountName}" : "";

@@ -49,7 +49,7 @@ sealed partial class LauncherForm
         relaunch.Click += (_, _) => OpenConfiguredUrl("https://lordelio.example/");
         hero.Controls.Add(relaunch);
 
-        var newsCard = new RoundedPanel { Name = "LatestNews", Bounds = new(0, 298, 876, 146), SurfaceColor = Color.FromArgb(GroveCornerRadius, 31, 27) };
+        var newsCard = new RoundedPanel { Name = "LatestNews", Bounds = new(0, 298, 876, 146), SurfaceColor = Color.FromArgb(22, 31, 27) };
         _modernNewsCard = newsCard;
         _modernHome.Controls.Add(newsCard);
         _modernNewsDate = AddText(newsCard, "НОВОСТИ ПРОЕКТА", 9F, FontStyle.Regular, _gold, 18, 13, 650, 20);
@@ -70,7 +70,7 @@ sealed partial class LauncherForm
         close.Click += (_, _) => ShowModernSettings(false);
         _modernSettings.Controls.Add(close);
         _modernSettingsNotice = AddText(_modernSettings, "Изменения применятся при следующем запуске игры.", 10F, FontStyle.Regular, _muted, 32, 79, 760, 28);
-        AddText(_modernSettings, "ПАПКА КЛИЕНТА", 8F, FontStyle.Bold, _muted, 32, 115, 800, GroveCornerRadius);
+        AddText(_modernSettings, "ПАПКА КЛИЕНТА", 8F, FontStyle.Bold, _muted, 32, 115, 800, 22);
         _clientDirectoryPath.Name = "ClientDirectory";
         _clientDirectoryPath.AccessibleName = "Путь к клиенту";
         _clientDirectoryPath.Text = _gameDirectory;
@@ -86,20 +86,20 @@ sealed partial class LauncherForm
         Place(_chooseClientDirectory, _modernSettings, 698, 140, 134, 38);
         _tooltips.SetToolTip(_clientDirectoryPath, _gameDirectory);
 
-        Place(_rendererLabel, _modernSettings, 32, 198, 400, GroveCornerRadius);
+        Place(_rendererLabel, _modernSettings, 32, 198, 400, 22);
         Place(_renderer, _modernSettings, 32, 226, 380, 38);
-        Place(_frameLimitLabel, _modernSettings, 452, 198, 380, GroveCornerRadius);
+        Place(_frameLimitLabel, _modernSettings, 452, 198, 380, 22);
         Place(_frameLimit, _modernSettings, 452, 226, 380, 38);
-        Place(_gameResolutionLabel, _modernSettings, 32, 282, 380, GroveCornerRadius);
+        Place(_gameResolutionLabel, _modernSettings, 32, 282, 380, 22);
         Place(_gameResolution, _modernSettings, 32, 310, 380, 38);
-        Place(_gameWindowModeLabel, _modernSettings, 452, 282, 380, GroveCornerRadius);
+        Place(_gameWindowModeLabel, _modernSettings, 452, 282, 380, 22);
         Place(_gameWindowMode, _modernSettings, 452, 310, 380, 38);
-        Place(_textureQualityLabel, _modernSettings, 32, 366, 380, GroveCornerRadius);
+        Place(_textureQualityLabel, _modernSettings, 32, 366, 380, 22);
         Place(_textureQuality, _modernSettings, 32, 391, 380, 32);
         Place(_reshade, _modernSettings, 32, 440, 380, 28);
         _modernSettings.AutoScroll = true;
         Place(_diagnostics, _modernSettings, 32, 478, 180, 28);
-        AddText(_modernSettings, "ЯЗЫК ИГРЫ", 8F, FontStyle.Bold, _muted, 452, 366, 380, GroveCornerRadius);
+        AddText(_modernSettings, "ЯЗЫК ИГРЫ", 8F, FontStyle.Bold, _muted, 452, 366, 380, 22);
         _gameLanguage.Name = "GameLanguage";
         _gameLanguage.AccessibleName = "Язык игры";
         _gameLanguage.BackColor = _field;
@@ -126,10 +126,10 @@ sealed partial class LauncherForm
         Place(_play, _mainBand, 780, 32, 258, 60);
         _play.Font = new("Segoe UI", 16F, FontStyle.Bold);
         Place(_check, _mainBand, 555, 99, 182, 26);
-        Place(_version, _mainBand, 26, 103, 325, GroveCornerRadius);
+        Place(_version, _mainBand, 26, 103, 325, 22);
         _version.TextAlign = ContentAlignment.MiddleLeft;
 
-        _modernWelcome = new ArtworkPanel(scene.Scene) { Name = "WelcomeArt", Bounds = new(GroveCornerRadius, 108, 604, 580) };
+        _modernWelcome = new ArtworkPanel(scene.Scene) { Name = "WelcomeArt", Bounds = new(ContentInset, 108, 604, 580) };
         scene.Controls.Add(_modernWelcome);
         AddText(_modernWelcome, "ДОБРО ПОЖАЛОВАТЬ В TORVARO", 11F, FontStyle.Bold, _gold, 28, 350, 545, 25);
         AddText(_modernWelcome, "Твой мир.\nТвоя история.", 32F, FontStyle.Bold, _paper, 26, 390, 550, 120);
@@ -233,7 +233,7 @@ sealed partial class LauncherForm
         _modernNewsCard.Visible = !open;
         // Signed in, the panel takes the home area. Signed out, it widens to cover both the
         // welcome art and the login card, which it hides.
-        _modernSettings.Bounds = _authenticated ? _modernHome.Bounds : new(GroveCornerRadius, 108, 1056, 580);
+        _modernSettings.Bounds = _authenticated ? _modernHome.Bounds : new(ContentInset, 108, 1056, 580);
         var close = _modernSettings.Controls.Find("CloseSettings", false)[0];
         // The back button is pinned 156 px from the right edge, because the panel width changes
         // between the two modes.
