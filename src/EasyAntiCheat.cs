@@ -127,12 +127,12 @@ public static class EasyAntiCheat
     }
 
     /// <summary>Сопоставляет локальный рендер с чистым каталогом EOS сборки.</summary>
-    public static string CatalogProfileForHash(string hash)
+    public static string CatalogProfileForHash(string? hash)
     {
         // A null hash means no d3d9.dll is present and selects the plain direct3d9 catalog.
         if (hash is null) return "direct3d9";
         if (RendererManager.CatalogForHash(hash) is { } profile) return profile;
-        if (hash.Equals("538998F66C0197ADCDEADFE8E5EA19DD6CA3253E40399476D291F385CE518B88", StringComparison.OrdinalIgnoreCase))
+        if (hash.Equals(ReShadeManager.DllSha256, StringComparison.OrdinalIgnoreCase))
             return "direct3d9-reshade";
         throw new InvalidDataException("Компонент рендера не соответствует обновлению. Выполните проверку файлов.");
     }
@@ -150,7 +150,7 @@ public static class EasyAntiCheat
             using var renderer = File.OpenRead(rendererPath);
             hash = Convert.ToHexString(SHA256.HashData(renderer));
         }
-        string profile = CatalogProfileForHash(hash!);
+        string profile = CatalogProfileForHash(hash);
         foreach (var file in new[] { "base.cer", "runtime.conf", "base.bin" }.Select(name =>
         (
             Path: RequiredFile(directory, "EasyAntiCheat/Catalogs/" + profile + "/" + name),
@@ -166,8 +166,8 @@ public static class EasyAntiCheat
         }).ToArray())
         {
             // Identical content is skipped, so an already matching profile causes no writes.
-            if (File.ReadAllBytes(file.Item1).AsSpan().SequenceEqual(file.data)) continue;
-            string temp = file.Item1 + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            if (File.ReadAllBytes(file.Certificate).AsSpan().SequenceEqual(file.data)) continue;
+            string temp = file.Certificate + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
                 using (var destination = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
@@ -177,7 +177,7 @@ public static class EasyAntiCheat
                     // holds partial content.
                     destination.Flush(true);
                 }
-                File.Move(temp, file.Item1, true);
+                File.Move(temp, file.Certificate, true);
             }
             finally { if (File.Exists(temp)) File.Delete(temp); }
         }

@@ -76,7 +76,7 @@ public static class GameLaunchMonitor
     public static HashSet<int> ExistingGames()
     {
         var ids = new HashSet<int>();
-        foreach (var process in System.Diagnostics.Process.GetProcessesByName("AMo"))
+        foreach (var process in Process.GetProcessesByName("AMo"))
             using (process)
                 ids.Add(process.Id);
         return ids;
@@ -98,7 +98,7 @@ public static class GameLaunchMonitor
     /// started process is watched directly.
     /// </summary>
     public static async Task WatchAsync(
-        System.Diagnostics.Process bootstrapper,
+        Process bootstrapper,
         string gameDirectory,
         bool protectedLaunch,
         HashSet<int> existing,
@@ -106,7 +106,7 @@ public static class GameLaunchMonitor
         CancellationToken cancellationToken,
         Action<int>? observed = null)
     {
-        System.Diagnostics.Process? process = protectedLaunch ? null : bootstrapper;
+        Process? process = protectedLaunch ? null : bootstrapper;
         var descendants = new HashSet<int> { bootstrapper.Id };
         var launchAge = Stopwatch.StartNew();
         var notBefore = report?.StartedUtc ?? DateTimeOffset.UtcNow;
@@ -129,7 +129,7 @@ public static class GameLaunchMonitor
                         if (descendants.Contains(record.Value))
                             descendants.Add(record.Key);
 
-                foreach (var candidate in System.Diagnostics.Process.GetProcessesByName("AMo"))
+                foreach (var candidate in Process.GetProcessesByName("AMo"))
                 {
                     // Set once ownership of the candidate passes to the variable "process", so the
                     // finally block does not dispose it.
@@ -322,7 +322,7 @@ public static class GameLaunchMonitor
     /// </summary>
     public static string ExecutablePath(int pid)
     {
-        var process = OpenProcess(0x00001000, false, (uint)pid);
+        var process = OpenProcess(QueryAccess, false, (uint)pid);
         if (process == IntPtr.Zero) return string.Empty;
         try
         {

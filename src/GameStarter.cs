@@ -60,8 +60,8 @@ public static class GameStarter
             si.Environment["DISABLE_VK_LAYER_reshade_1"] = "1";
             if (reshadeEnabled)
             {
-                si.Environment["VK_LAYER_PATH"] = Path.Combine(gameDirectory, "reshade");
-                si.Environment["VK_INSTANCE_LAYERS"] = "VK_LAYER_reshade_portable";
+                si.Environment["VK_LAYER_PATH"] = Path.Combine(gameDirectory, ReShadeManager.VulkanLayerDirectory);
+                si.Environment["VK_INSTANCE_LAYERS"] = ReShadeManager.VulkanLayerName;
             }
         }
         else

@@ -497,9 +497,9 @@ internal sealed partial class LauncherForm : Form
         _antiCheat = null;
         _ready = false;
         ShowStage(false);
-        _message.Text = "На сервере проводятся технические работы";
+        _message.Text = ServerMaintenanceException.Notice;
         _message.ForeColor = Color.FromArgb(232, 145, 135);
-        MessageBox.Show(this, "На сервере проводятся технические работы", "Технические работы", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        MessageBox.Show(this, ServerMaintenanceException.Notice, "Технические работы", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
     private string DisplayText(string value) => LauncherDisplayText.HideServerIp(value, _settings);
