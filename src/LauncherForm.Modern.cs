@@ -9,7 +9,7 @@ sealed partial class LauncherForm
         _modernLayout = true;
         scene.Modern = true;
         scene.BackColor = _ink;
-        _section.Visible = false;
+        _title.Visible = false;
         scene.Paint += (_, e) =>
         {
             using var ruleLine = new Pen(Color.FromArgb(45, 58, 49));
@@ -45,9 +45,9 @@ sealed partial class LauncherForm
         AddText(hero, "МИР KAROS ONLINE", 11F, FontStyle.Bold, _gold, 26, 24, 410, 24);
         AddText(hero, "Твой мир.\nТвоя история.", 30F, FontStyle.Bold, _paper, 24, 65, 570, 110);
         AddText(hero, "Подземелья, сражения и новые открытия\nв мире LordeLio.", 11F, FontStyle.Regular, _paper, 27, 184, 500, 54);
-        var relaunch = NavButton("На сайт  →", new(700, 226, 150, 34));
-        relaunch.Click += (_, _) => OpenConfiguredUrl("https://lordelio.example/");
-        hero.Controls.Add(relaunch);
+        var siteLink = NavButton("На сайт  →", new(700, 226, 150, 34));
+        siteLink.Click += (_, _) => OpenConfiguredUrl("https://lordelio.example/");
+        hero.Controls.Add(siteLink);
 
         var newsCard = new RoundedPanel { Name = "LatestNews", Bounds = new(0, 298, 876, 146), SurfaceColor = Color.FromArgb(22, 31, 27) };
         _modernNewsCard = newsCard;
@@ -322,14 +322,13 @@ sealed partial class LauncherForm
         try
         {
             LauncherSettings.RequireTrustedTransport(uri);
-            var cancellation = _closing.Token;
             // Redirects are turned off so the request cannot leave the URI that just passed the
             // transport check. The 8-second timeout stops a stalled server from keeping the
             // loading flag set indefinitely.
             using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(8) };
-            using var response = await http.GetAsync(uri, cancellation);
+            using var response = await http.GetAsync(uri, _closing.Token);
             response.EnsureSuccessStatusCode();
-            using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellation));
+            using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(_closing.Token));
             // The form can be closed while the request is awaited, so labels are only touched
             // after this check.
             if (IsDisposed) return;

@@ -24,18 +24,18 @@ namespace LordeLio {
             stage.MouseDown += BeginDrag;
             stage.MouseMove += ContinueDrag;
             stage.MouseUp += EndDrag;
-            _section.Font = new Font("Segoe UI", 9F, FontStyle.Bold);
-            _section.ForeColor = _muted;
-            _section.BackColor = Color.Transparent;
-            _section.Text = _theme.BrandName.ToUpperInvariant();
-            _section.Location = new Point(18, 15);
-            _section.Size = new Size(360, 22);
-            stage.Controls.Add(_section);
+            _title.Font = new Font("Segoe UI", 9F, FontStyle.Bold);
+            _title.ForeColor = _muted;
+            _title.BackColor = Color.Transparent;
+            _title.Text = _theme.BrandName.ToUpperInvariant();
+            _title.Location = new Point(18, 15);
+            _title.Size = new Size(360, 22);
+            stage.Controls.Add(_title);
             // The title label sits on top of the stage and would otherwise swallow the mouse, so
             // it gets the same drag handlers.
-            _section.MouseDown += BeginDrag;
-            _section.MouseMove += ContinueDrag;
-            _section.MouseUp += EndDrag;
+            _title.MouseDown += BeginDrag;
+            _title.MouseMove += ContinueDrag;
+            _title.MouseUp += EndDrag;
             Button minimize = WindowButton("−", "Свернуть", new Point(1010, 8));
             minimize.Click += (_, __) => WindowState = FormWindowState.Minimized;
             stage.Controls.Add(minimize);

@@ -10,8 +10,7 @@ public static class VpnNativeSmoke
 {
     public static async System.Threading.Tasks.Task<int> RunAsync(string evidence)
     {
-        var directory = evidence;
-        System.IO.Directory.CreateDirectory(directory);
+        System.IO.Directory.CreateDirectory(evidence);
         // Returns 2 without connecting when a process named AMo is running; 1 means the proof
         // failed, 0 that it was verified.
         if (System.Diagnostics.Process.GetProcessesByName("AMo").Length > 0) return 2;
@@ -64,7 +63,7 @@ public static class VpnNativeSmoke
             applicationExited = false,
             userExecutableSha256 = HashExecutable()
         };
-        var file = System.IO.Path.Combine(directory, "native-windows-verification.json");
+        var file = System.IO.Path.Combine(evidence, "native-windows-verification.json");
         var json = System.Text.Json.JsonSerializer.Serialize(proof, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
         await System.IO.File.WriteAllTextAsync(file, json);
         return verified ? 0 : 1;

@@ -46,7 +46,7 @@ public static class VpnSetup
             if (!routes.SequenceEqual(request.Routes) || routes.Length is < 1 or > 64)
                 throw new InvalidDataException("Некорректный запрос VPN.");
             using var deadline = new CancellationTokenSource(TimeSpan.FromMinutes(3));
-            Proof("Установка VPN-компонента…");
+            ReportProgress("Установка VPN-компонента…");
             VpnPlatform.SecureDirectory(VpnPlatform.Root, "S-1-5-32-545", false);
             var root = VpnPlatform.UserRoot(request.OwnerSid);
             VpnPlatform.SecureDirectory(root, request.OwnerSid, false);
@@ -132,7 +132,7 @@ public static class VpnSetup
                     identity = JsonSerializer.Deserialize<VpnIdentity>(File.ReadAllText(profileFile));
                 else
                 {
-                    Proof("Создание индивидуального профиля WARP…");
+                    ReportProgress("Создание индивидуального профиля WARP…");
                     identity = await VpnProfile.RegisterAsync(Path.Combine(bin, "awg.exe"), deadline.Token);
                     File.WriteAllText(profileFile, JsonSerializer.Serialize(identity));
                 }
@@ -140,7 +140,7 @@ public static class VpnSetup
                     .Select(i => VpnPlatform.Name(request.OwnerSid, i)).ToArray();
                 for (var i = 0; i < names.Length; i++)
                 {
-                    Proof($"Настройка подключения VPN {i + 1}/3…");
+                    ReportProgress($"Настройка подключения VPN {i + 1}/3…");
                     VpnPlatform.Stop(names[i]);
                     // Waits up to about 5 seconds (50 × 100 ms) for the tunnel to stop before its
                     // config is overwritten.
@@ -178,7 +178,7 @@ public static class VpnSetup
             return 1;
         }
 
-        void Proof(string value)
+        void ReportProgress(string value)
         {
             File.WriteAllText(Path.Combine(path, "progress.txt"), value);
         }
