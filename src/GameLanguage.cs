@@ -1,10 +1,5 @@
 namespace LordeLio;
 
-internal sealed partial class LauncherForm : Form
-{
-    private enum ButtonVariant { Primary, Secondary, Window, Close }
-}
-
 public sealed record GameLanguage(string Code, string Name)
 {
     public static readonly IReadOnlyList<GameLanguage> Options =

@@ -181,7 +181,7 @@ namespace LordeLio {
             _renderer.Size = new Size(167, 28);
             // Item labels follow the enum's declaration order, which the index cast above depends
             // on.
-            _renderer.Items.AddRange(System.Enum.GetValues<RendererMode>()
+            _renderer.Items.AddRange(Enum.GetValues<RendererMode>()
                 .Select(RendererManager.ModeLabel).ToArray());
             // The stored mode is cast straight to an index. This works only while the RendererMode
             // values run 0, 1, 2… in the same order that GetValues returns them, which is also the
