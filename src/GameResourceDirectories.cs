@@ -43,7 +43,7 @@ internal static class GameResourceDirectories
             var pathLength = BinaryPrimitives.ReadUInt32LittleEndian(record[68..]);
             offset += 72;
             if (fileNumber >= decodedFileCount || pathLength is > 32767 or 0 ||
-                (ulong)pathLength > (ulong)(authenticatedIndex.Length - offset)) throw InvalidIndex();
+                pathLength > (ulong)(authenticatedIndex.Length - offset)) throw InvalidIndex();
 
             string path;
             try

@@ -19,7 +19,7 @@ public static class HardwareIdentity
         if (raw.Length < 8) return null;
         // The header's table length at byte 4 bounds the walk, clipped to the buffer, so a header
         // that overstates the length cannot push reads past the array.
-        var end = Math.Min((long)raw.Length, 8L + BitConverter.ToUInt32(raw, 4));
+        var end = Math.Min(raw.Length, 8L + BitConverter.ToUInt32(raw, 4));
         for (var offset = 8; offset + 4 <= end;)
         {
             var type = raw[offset];

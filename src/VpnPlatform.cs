@@ -304,7 +304,7 @@ public static class VpnPlatform
 		destination.GetAddressBytes().CopyTo(native, 4);
 		// True only when Windows would route that IPv4 address through the named adapter.
 		return GetBestInterfaceEx(native, out uint index) == 0 &&
-			(long)index == adapter.GetIPProperties().GetIPv4Properties()?.Index;
+			index == adapter.GetIPProperties().GetIPv4Properties()?.Index;
 	}
 
 	private static void Check(bool ok)
